@@ -36,7 +36,9 @@ internal static class World
     public static ItemDrop.ItemData.SharedData Shared(string prefab) =>
         Host.Db.m_items.Find(go => go.name == prefab).GetComponent<ItemDrop>().m_itemData.m_shared;
 
-    public static Drawn Control(string text) => GUI.drawn.First(d => d.Text.Contains(text));
+    /// <summary>The control with this text, or else the first whose text holds it.</summary>
+    public static Drawn Control(string text) =>
+        GUI.drawn.FirstOrDefault(d => d.Text == text) ?? GUI.drawn.First(d => d.Text.Contains(text));
 
     public static bool Shows(string text) => GUI.drawn.Any(d => d.Text.Contains(text));
 
@@ -50,7 +52,7 @@ internal static class World
     public static void TypeInto(string label, string text)
     {
         var l = Control(label);
-        ClickAt(GUI.drawn.First(d => d.Kind.StartsWith("field") && d.Rect.y == l.Rect.y && d.Rect.x > l.Rect.x));
+        ClickAt(GUI.drawn.First(d => d.Kind.StartsWith("field") && d.Rect.y == l.Rect.y && d.Rect.xMax > l.Rect.x));
         Host.Command("type " + text);
     }
 
