@@ -66,14 +66,9 @@ namespace UnityEngine
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
 
-        // Exceptions are logged and the frame goes on, as in Unity.
         public void SendMessage(string methodName)
         {
-            foreach (var c in components.ToArray())
-            {
-                try { c.GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes)?.Invoke(c, null); }
-                catch (TargetInvocationException e) { Console.WriteLine(e.InnerException); }
-            }
+            foreach (var c in components.ToArray()) c.Call(methodName);
         }
     }
 
@@ -86,8 +81,14 @@ namespace UnityEngine
         {
             if (_awake) return;
             _awake = true;
-            var awake = GetType().GetMethod("Awake", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes);
-            awake?.Invoke(this, null);
+            Call("Awake");
+        }
+
+        // Exceptions are logged and the frame goes on, as in Unity.
+        internal void Call(string methodName)
+        {
+            try { GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes)?.Invoke(this, null); }
+            catch (TargetInvocationException e) { Console.WriteLine(e.InnerException); }
         }
     }
 
