@@ -156,7 +156,7 @@ namespace UnityEngine
         public static float unscaledTime => (float)Clock.Elapsed.TotalSeconds;
     }
 
-    public enum KeyCode { None, Return, Escape, F1 }
+    public enum KeyCode { None, Escape, F1 }
 
     public static class Input
     {
