@@ -88,6 +88,8 @@ public static class Host
         return go;
     }
 
+    public static ItemDrop Find(string prefab) => Db.m_items.Find(go => go.name == prefab).GetComponent<ItemDrop>();
+
     /// <summary>Runs the command, then a frame, and gives what it printed and the screen.</summary>
     public static string Command(string line)
     {
@@ -101,7 +103,7 @@ public static class Host
                 break;
             case "type": Engine.Frame(new Event { text = arg }); break;
             case "key": Engine.Frame(new Event { keyCode = Enum.Parse<KeyCode>(arg, true) }); break;
-            case "eat": Player.EatFood(Db.m_items.Find(go => go.name == arg).GetComponent<ItemDrop>().m_itemData); said = Foods(); break;
+            case "eat": Player.EatFood(Find(arg).m_itemData); said = Foods(); break;
             case "wait": Player.UpdateFood(float.Parse(arg, CultureInfo.InvariantCulture)); said = Foods(); break;
             case "items": said = Items(); break;
             case "leave": if (ZNet.instance != null) Object.Destroy(ZNet.instance.gameObject); break;

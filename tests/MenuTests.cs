@@ -132,7 +132,7 @@ public class MenuTests
         World.Click("Применить *");
         Assert.True(World.Shows("Сохранено и применено"));
         Assert.Equal(90f, World.Shared("CookedMeat").m_food);
-        Assert.Contains("mult.health=3\n", File.ReadAllText(World.SettingsFile));
+        Assert.Contains("mult.health=3\n", File.ReadAllText(FoodTweaksPlugin.FilePath));
 
         World.Start(configDir: World.ConfigDir);
         Assert.Equal(90f, World.Shared("CookedMeat").m_food);

@@ -42,7 +42,7 @@ public class PluginTests
     public void NoDegradation_KeepsEatenFoodFull_OnlyWhileOn()
     {
         World.Start("nodegrade=1\n");
-        Host.Player.EatFood(Host.Db.m_items[0].GetComponent<ItemDrop>().m_itemData);
+        Host.Player.EatFood(Host.Find("CookedMeat").m_itemData);
         Host.Player.UpdateFood(600);
 
         Host.Player.GetTotalFoodValue(out float hp, out float stamina, out _);

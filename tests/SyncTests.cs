@@ -56,7 +56,7 @@ public class SyncTests
 
         Assert.Equal(3f, toBob[1].data.HealthMult);
         Assert.Equal(90f, World.Shared("CookedMeat").m_food);
-        Assert.Contains("mult.health=3", System.IO.File.ReadAllText(World.SettingsFile));
+        Assert.Contains("mult.health=3", System.IO.File.ReadAllText(FoodTweaksPlugin.FilePath));
     }
 
     [Fact]

@@ -17,8 +17,6 @@ internal static class World
     public static string ConfigDir;
     public static StringWriter Log;
 
-    public static string SettingsFile => Path.Combine(ConfigDir, "foodtweaks.cfg");
-
     /// <summary>Ends the last test's world and process (its objects, open windows and patches), then starts.</summary>
     public static void Start(string settings = null, string configDir = null, params string[] args)
     {
@@ -28,13 +26,13 @@ internal static class World
         new Harmony(FoodTweaksPlugin.GUID).UnpatchAll(FoodTweaksPlugin.GUID);
         Console.SetOut(Log = new StringWriter());
         ConfigDir = configDir ?? Directory.CreateTempSubdirectory().FullName;
-        if (settings != null) File.WriteAllText(SettingsFile, settings);
+        BepInEx.Paths.ConfigPath = ConfigDir;
+        if (settings != null) File.WriteAllText(FoodTweaksPlugin.FilePath, settings);
         Host.Start(ConfigDir, args);
         Engine.Frame();
     }
 
-    public static ItemDrop.ItemData.SharedData Shared(string prefab) =>
-        Host.Db.m_items.Find(go => go.name == prefab).GetComponent<ItemDrop>().m_itemData.m_shared;
+    public static ItemDrop.ItemData.SharedData Shared(string prefab) => Host.Find(prefab).m_itemData.m_shared;
 
     /// <summary>The control with this text, or else the first whose text holds it.</summary>
     public static Drawn Control(string text) =>
