@@ -121,6 +121,8 @@ namespace FoodTweaks
             // Unity's null check also catches an ItemDrop whose object was destroyed; such a
             // selection falls back to the general page.
             if (_selected != null && _selected.Drop == null) _selected = null;
+            // A kept selection points at its row in the rebuilt list, so the row shows as selected.
+            if (_selected != null) _selected = (_selected.Kind == Kind.Food ? _foods : _meads).Find(e => e.Drop == _selected.Drop);
         }
 
         private static List<Entry> Make(List<ItemDrop> items, Kind kind)
