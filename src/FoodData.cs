@@ -38,7 +38,7 @@ namespace FoodTweaks
         {
             Dictionary<string, float> inner;
             float v;
-            return d.TryGetValue(prefab, out inner) && inner.TryGetValue(field, out v) ? (float?)v : null;
+            return d.TryGetValue(prefab, out inner) && inner.TryGetValue(field, out v) ? v : null;
         }
 
         /// <summary>

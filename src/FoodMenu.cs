@@ -500,7 +500,7 @@ namespace FoodTweaks
             // nv is non-null only on a frame where the text changed and parsed.
             if (nv != null && !Mathf.Approximately(nv.Value, current))
             {
-                set(Mathf.Approximately(nv.Value, vanilla) ? null : (float?)Mathf.Max(0f, nv.Value));
+                set(Mathf.Approximately(nv.Value, vanilla) ? null : Mathf.Max(0f, nv.Value));
                 _dirty = true;
             }
 
