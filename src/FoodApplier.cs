@@ -85,7 +85,7 @@ namespace FoodTweaks
                     else if (sh.m_consumeStatusEffect != null)
                     {
                         var se = sh.m_consumeStatusEffect;
-                        var o = new Dictionary<string, float> { { "ttl", se.m_ttl } };
+                        var o = new Dictionary<string, float> { { FoodData.MTtl, se.m_ttl } };
                         foreach (var f in SeFields)
                         {
                             var fi = Field(se.GetType(), f);

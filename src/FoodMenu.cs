@@ -28,7 +28,7 @@ namespace FoodTweaks
 
         private static readonly Dictionary<string, string> MeadLabels = new Dictionary<string, string>
         {
-            { "ttl",                       "Длительность, сек" },
+            { FoodData.MTtl,               "Длительность, сек" },
             { "m_healthUpFront",           "Здоровье сразу" },
             { "m_healthOverTime",          "Здоровье за действие" },
             { "m_staminaUpFront",          "Выносливость сразу" },
@@ -42,8 +42,8 @@ namespace FoodTweaks
 
         private static readonly (string key, string label)[] FoodFields =
         {
-            ("health", "Здоровье"), ("stamina", "Выносливость"), ("eitr", "Эйтр"),
-            ("duration", "Длительность, сек"), ("regen", "Регенерация"),
+            (FoodData.FHealth, "Здоровье"), (FoodData.FStamina, "Выносливость"), (FoodData.FEitr, "Эйтр"),
+            (FoodData.FDuration, "Длительность, сек"), (FoodData.FRegen, "Регенерация"),
         };
 
         /// <summary>
@@ -384,7 +384,7 @@ namespace FoodTweaks
                 float vanilla = FoodApplier.FoodVanilla(e.Prefab, f.key);
                 float? over = FoodData.Get(_draft.Food, e.Prefab, f.key);
 
-                string hint = f.key == "duration"
+                string hint = f.key == FoodData.FDuration
                     ? $"ваниль: {vanilla:0} ({vanilla / 60f:0.#} мин)"
                     : $"ваниль: {vanilla:0.##}";
 
@@ -395,11 +395,11 @@ namespace FoodTweaks
 
             y += Gap;
 
-            float fh = FoodApplier.FoodFinal(_draft, e.Prefab, "health");
-            float fs = FoodApplier.FoodFinal(_draft, e.Prefab, "stamina");
-            float fe = FoodApplier.FoodFinal(_draft, e.Prefab, "eitr");
-            float fd = FoodApplier.FoodFinal(_draft, e.Prefab, "duration");
-            float fr = FoodApplier.FoodFinal(_draft, e.Prefab, "regen");
+            float fh = FoodApplier.FoodFinal(_draft, e.Prefab, FoodData.FHealth);
+            float fs = FoodApplier.FoodFinal(_draft, e.Prefab, FoodData.FStamina);
+            float fe = FoodApplier.FoodFinal(_draft, e.Prefab, FoodData.FEitr);
+            float fd = FoodApplier.FoodFinal(_draft, e.Prefab, FoodData.FDuration);
+            float fr = FoodApplier.FoodFinal(_draft, e.Prefab, FoodData.FRegen);
 
             GUI.Label(new Rect(0, y, w, 44), $"В игре (с общими множителями): здоровье {fh:0.#} · выносливость {fs:0.#} · эйтр {fe:0.#} · {fd / 60f:0.#} мин · реген {fr:0.#}", HubUI.LabelDimStyle);
             y += 48;
@@ -451,13 +451,13 @@ namespace FoodTweaks
                 // ttl always counts; multiplier fields count when vanilla differs from 1, other
                 // fields when it differs from 0.
                 bool mult = key.EndsWith("Multiplier");
-                bool meaningful = key == "ttl" || (mult ? !Mathf.Approximately(vanilla, 1f) :
-                                                           !Mathf.Approximately(vanilla, 0f));
+                bool meaningful = key == FoodData.MTtl || (mult ? !Mathf.Approximately(vanilla, 1f) :
+                                                                  !Mathf.Approximately(vanilla, 0f));
                 // Fields that do nothing are hidden unless show-all is on or the field already has
                 // an override.
                 if (!_showAllMeadFields && !meaningful && over == null) continue;
 
-                string hint = key == "ttl" ? $"ваниль: {vanilla:0} ({vanilla / 60f:0.#} мин)" : $"ваниль: {vanilla:0.##}";
+                string hint = key == FoodData.MTtl ? $"ваниль: {vanilla:0} ({vanilla / 60f:0.#} мин)" : $"ваниль: {vanilla:0.##}";
                 FieldRow(w, ref y, "mead:" + key, label.Value, over, vanilla, hint, v => FoodData.Set(_draft.Mead, e.Prefab, key, v));
                 shown++;
             }
