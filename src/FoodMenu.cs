@@ -228,7 +228,7 @@ namespace FoodTweaks
             _search = HubUI.TextField(new Rect(x, y, ListW, FieldH), _search);
             if (string.IsNullOrEmpty(_search))
                 GUI.Label(new Rect(x + Gap, y, 300, FieldH), "поиск...", HubUI.LabelDimStyle);
-            y += FieldH + 10;
+            y += FieldH + Gap;
 
             var items = Filtered();
             Rect view = new Rect(x, y, ListW, bottom - y);
